@@ -68,7 +68,7 @@ public class WaveBuilder
                 if (Peaks[i] > maX) maX = Peaks[i];
 
             }
-            MaxRatio = maX / 255;
+            MaxRatio = maX / 255.0;
             wf.Close();
         }
         catch

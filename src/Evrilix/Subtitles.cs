@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Windows.Forms;
-using SubLib;
+using SubLib.Core;
+using SubLib.Core.Domain;
 using Evrilix.Networking;
 using Subtitle = Evrilix.Subtitle;
 
@@ -50,14 +51,13 @@ namespace Evrilix
                 F.Read(Buffer, 0, 5);
                 F.Close();
 
-                // The UTF-8 mark is checked first. Encoding.Unicode is little-endian, although it
-                // is chosen for the FE FF mark.
+                // The UTF-8 mark is checked first. FE FF and 00 00 FE FF are the big-endian marks.
                 if (Buffer[0] == 0xef && Buffer[1] == 0xbb && Buffer[2] == 0xbf)
                     Result = Encoding.UTF8;
                 else if (Buffer[0] == 0xfe && Buffer[1] == 0xff)
-                    Result = Encoding.Unicode;
+                    Result = Encoding.BigEndianUnicode;
                 else if (Buffer[0] == 0 && Buffer[1] == 0 && Buffer[2] == 0xfe && Buffer[3] == 0xff)
-                    Result = Encoding.UTF32;
+                    Result = new UTF32Encoding(true, true);
                 else if (Buffer[0] == 0x2b && Buffer[1] == 0x2f && Buffer[2] == 0x76)
                     Result = Encoding.UTF7;
             }
@@ -136,7 +136,7 @@ namespace Evrilix
             if (FilterIndex == 10)
                 return SubtitleType.MPSub;
             if (FilterIndex == 11)
-                return SubtitleType.PanimatorFormat;
+                return SubtitleType.Panimator;
             if (FilterIndex == 12)
                 return SubtitleType.PhoenixJapanimationSociety;
             if (FilterIndex == 13)
@@ -195,7 +195,7 @@ namespace Evrilix
             {
                 Subtitle _Sub = List[i];
                 // Stored times are in milliseconds; the end is start plus length.
-                var NewSub = new SubLib.Subtitle(new SubtitleProperties(),
+                var NewSub = new SubLib.Core.Domain.Subtitle(new SubtitleProperties(),
                                                  new TimeSpan(0, 0, 0, 0, _Sub.start),
                                                  new TimeSpan(0, 0, 0, 0, _Sub.start + _Sub.length));
                 NewSub.Text = new SubtitleText(_Sub.Text);
@@ -274,9 +274,9 @@ namespace Evrilix
             try
             {
                 var Factory = new SubtitleFactory();
-                SubLib.Subtitles Subs = Factory.Open(FileName);
+                SubLib.Core.Domain.Subtitles Subs = Factory.Open(FileName);
 
-                foreach (SubLib.Subtitle Sub in Subs.Collection)
+                foreach (SubLib.Core.Domain.Subtitle Sub in Subs.Collection)
                 {
                     // Splits on the first character of "\n", that is, newline.
                     string[] Text = Sub.Text.ToString().Split("\n"[0]);

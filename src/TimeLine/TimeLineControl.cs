@@ -8,8 +8,8 @@ namespace TimeLine
     using VLanControl;
     using System.Xml.Serialization;
     using Evrilix;
+    using Evrilix.Networking;
     using System.Threading;
-    using sublib;
 
     partial class TimeLineControl: UserControl
     {
@@ -96,8 +96,14 @@ namespace TimeLine
         int SubtitlesCurrentIndex;
         public bool SubtitlesChanged = false;
 
-        List<TimeLineObject> Objects = new List<TimeLineObject>();
-        VlcUserControl vlcUserControl1 = new VlcUserControl();
+        /// <summary>
+        /// The blocks are the subtitles of Subtitles.Primary.
+        /// </summary>
+        List<Subtitle> Objects
+        {
+            get { return Evrilix.Subtitles.Primary.List; }
+        }
+        public VlcUserControl vlcUserControl1 = new VlcUserControl();
 
         bool SubtitleViewerPanelVisible = false;
 
@@ -125,7 +131,7 @@ namespace TimeLine
 
         #region Controls
 
-        private Evrilix.VISTA_Track ProgressTrack;
+        public Evrilix.VISTA_Track ProgressTrack;
         public System.Windows.Forms.RichTextBox TextBox;
         public TimePicker LocationPicker;
         public TimePicker LengthPicker;
@@ -178,7 +184,6 @@ namespace TimeLine
             this.DoubleBuffered = true;
             this.Name = "TimeLineControl";
             this.Size = new System.Drawing.Size(516, 223);
-            this.Load += new System.EventHandler(this.TimeLineControl_Load);
             this.Paint += new System.Windows.Forms.PaintEventHandler(this.TimeLineControl_Paint);
             this.MouseMove += new System.Windows.Forms.MouseEventHandler(this.TimeLineControl_MouseMove);
             this.MouseDown += new System.Windows.Forms.MouseEventHandler(this.TimeLineControl_MouseDown);
@@ -197,7 +202,71 @@ namespace TimeLine
         {
             InitializeComponent();
             this.Background = new TimeLineBackground();
+            this.Background.WaveBuilder = this.WaveBuilder;
+            this.WaveBuilder.OnProgressChanged += new ProgressChangedEventHandler(this.WaveBuilder_OnProgressChanged);
             this.SetZoom(40);
+        }
+
+        private void WaveBuilder_OnProgressChanged(object sender, ProgressChangedEventArgs e)
+        {
+            // The peaks are loaded before 100 is kept, so that a reader who sees 100 finds them.
+            if (e.ProgressPercentage >= 100)
+            {
+                this.WaveBuilder.LoadWave();
+            }
+            this.BuildingPeaksPercentageDone = e.ProgressPercentage;
+            this.BuildingPeaks = e.ProgressPercentage < 100;
+        }
+
+        /// <summary>
+        /// Writes a change in the text box or in a picker back to the single selected subtitle.
+        /// The pickers are not read while a drag sets them.
+        /// </summary>
+        public void EditorChanged(object sender, EventArgs e)
+        {
+            if (this.CurrentSelection.Count != 1)
+            {
+                return;
+            }
+            Subtitle sub = (Subtitle)this.CurrentSelection[0];
+            bool changed = false;
+            if (sender == this.TextBox && this.TextBox.Text != sub.Text)
+            {
+                sub.Text = this.TextBox.Text;
+                sub.IsSet = true;
+                changed = true;
+            }
+            else if (!this.PauseNumericUpDownUpdating && sender == this.LocationPicker.picker && this.LocationPicker.Value != sub.Location)
+            {
+                sub.Location = this.LocationPicker.Value;
+                changed = true;
+            }
+            else if (!this.PauseNumericUpDownUpdating && sender == this.LengthPicker.picker && this.LengthPicker.Value != sub.Length)
+            {
+                sub.Length = this.LengthPicker.Value;
+                changed = true;
+            }
+            if (changed)
+            {
+                Evrilix.Subtitles.Primary.CheckForErrors();
+                Client.UpdateSubtitle(sub);
+                this.Refresh();
+            }
+        }
+
+        /// <summary>
+        /// Removes the selected subtitles from Subtitles.Primary.
+        /// </summary>
+        public void DeleteSelection()
+        {
+            foreach (Subtitle sub in this.CurrentSelection)
+            {
+                this.Objects.Remove(sub);
+                Client.DeleteSubtitle(sub);
+            }
+            this.ClearSelection();
+            Evrilix.Subtitles.Primary.CheckForErrors();
+            this.Refresh();
         }
 
         private void ShadowRectangle(System.Drawing.Graphics grp, System.Drawing.Rectangle orig)
@@ -378,6 +447,8 @@ namespace TimeLine
                 Background.Draw(grp, 0, Y, this.Height, this.Width, OffsetX, Zoom);
             }
 
+            // The client changes the subtitles on its own threads, under this lock.
+            lock (Evrilix.Subtitles.Primary)
             foreach (TimeLineObject obj in Objects)
             {
                 int dr_pos = (obj.Location / TimeToPixelsRatio) + OffsetX;
@@ -402,12 +473,6 @@ namespace TimeLine
                     this.ShadowRectangle(grp, this.SelectionRectangle);
                 }
             }
-        }
-
-        private void TimeLineControl_Load(object sender, EventArgs e)
-        {
-            TimeLineObject tlo = new TimeLineObject("test", 500, 2500);
-            this.Objects.Add(tlo);
         }
 
         private void TimeLineControl_MouseDown(object sender, MouseEventArgs e)
@@ -509,7 +574,7 @@ namespace TimeLine
                         if (has_subs == false)
                         {
                             this.SubtitlesChanged = true;
-                            TimeLineObject new_tlo = new TimeLineObject("New subtitle", this.CurrentMouseTime(), 0);
+                            Subtitle new_tlo = new Subtitle("New subtitle", this.CurrentMouseTime(), 0);
                             new_tlo.IsSet = false;
                             new_tlo.Selected = true;
                             this.Objects.Add(new_tlo);
@@ -584,6 +649,7 @@ namespace TimeLine
                         if (this.CurrentSelection.Count > 0)
                         {
                             this.CurrentSelection[0].Selected = true;
+                            Client.AddSubtitle((Subtitle)this.CurrentSelection[0]);
                         }
                     }
                     else
@@ -593,6 +659,13 @@ namespace TimeLine
                         if (this.CurrentSelection.Count > 0 && this.MultiSelecting == false && this.MouseDownVideoPaused == false)
                         {
                             this.vlcUserControl1.TogglePause();
+                        }
+                        if (this.MultiSelecting == false)
+                        {
+                            foreach (Subtitle sub in this.CurrentSelection)
+                            {
+                                Client.UpdateSubtitleValues(sub);
+                            }
                         }
                     }
                     this.AddingNewSubtitle = false;

@@ -27,7 +27,7 @@ namespace Evrilix.Networking
                 {
                     lock (Subtitles.Primary)
                     {
-                        Subtitles.Primary.Clear();
+                        Subtitles.Primary.List.Clear();
                     }
                 }
                 else if (command.Action == Command.Actions.UpdateSubtitle)

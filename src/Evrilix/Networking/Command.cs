@@ -94,7 +94,8 @@ namespace Evrilix.Networking
             ClearSubtitles,
             UpdateSubtitle,
             UpdateSubtitleValues,
-            DeleteSubtitle
+            DeleteSubtitle,
+            AuthenticateOk
         }
     }
 }

@@ -3,8 +3,7 @@ using System.Collections.Generic;
 namespace Evrilix.Networking
 {
     /// <summary>
-    /// Holds a message with a severity. Add has an empty body, so nothing is stored in Logs or
-    /// shown.
+    /// Holds a message with a severity.
     /// </summary>
     internal class Log
     {
@@ -30,10 +29,13 @@ namespace Evrilix.Networking
         }
 
         /// <summary>
-        /// Every caller's message is dropped here, including unknown-command warnings.
+        /// Stores the entry in Logs and writes it to standard output.
         /// </summary>
         public static void Add(string Message, Types Type)
         {
+            lock (Logs)
+                Logs.Add(new Log(Message, Type));
+            System.Console.WriteLine(Type + ": " + Message);
         }
 
         public enum Types

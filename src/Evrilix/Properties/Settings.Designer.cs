@@ -12,5 +12,29 @@ namespace Evrilix.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("UTF-8")]
+        public string OutputFileEncoding {
+            get {
+                return ((string)(this["OutputFileEncoding"]));
+            }
+            set {
+                this["OutputFileEncoding"] = value;
+            }
+        }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string LastPeekPath {
+            get {
+                return ((string)(this["LastPeekPath"]));
+            }
+            set {
+                this["LastPeekPath"] = value;
+            }
+        }
     }
 }
