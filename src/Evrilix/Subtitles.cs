@@ -278,8 +278,9 @@ namespace Evrilix
 
                 foreach (SubLib.Core.Domain.Subtitle Sub in Subs.Collection)
                 {
-                    // Splits on the first character of "\n", that is, newline.
-                    string[] Text = Sub.Text.ToString().Split("\n"[0]);
+                    // Splits on the first character of "\n", that is, newline. SubLib ends each line
+                    // with one, so the last is trimmed first.
+                    string[] Text = Sub.Text.ToString().TrimEnd("\n"[0]).Split("\n"[0]);
 
                     for (int i = 0; i < Text.Length; i++)
                     {
