@@ -10,6 +10,9 @@ namespace TimeLine
     {
         public WaveBuilder WaveBuilder;
 
+        // Translucent, so that the ruler and the position line show through.
+        Pen WavePen = new Pen(Color.FromArgb(120, Color.SteelBlue));
+
         /// <summary>
         /// Peaks holds SoundQuality samples a second and Zoom is pixels a second, so pixel x shows
         /// the loudest of the samples from (x - Offset) / Zoom seconds on. Peaks divided by MaxRatio
@@ -26,6 +29,8 @@ namespace TimeLine
             {
                 long First = (long) (x - Offset) * WaveBuilder.SoundQuality / Zoom;
                 long Last = (long) (x + 1 - Offset) * WaveBuilder.SoundQuality / Zoom;
+                if (First < 0)
+                    continue;
                 if (First >= Peaks.Length)
                     break;
 
@@ -34,7 +39,7 @@ namespace TimeLine
                     Peak = Math.Max(Peak, Peaks[i]);
 
                 int Half = (int) (Peak / WaveBuilder.MaxRatio / 255 * (Height - Y) / 2);
-                grp.DrawLine(Pens.SteelBlue, X + x, Middle - Half, X + x, Middle + Half);
+                grp.DrawLine(WavePen, X + x, Middle - Half, X + x, Middle + Half);
             }
         }
     }
