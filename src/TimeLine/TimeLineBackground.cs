@@ -20,10 +20,11 @@ namespace TimeLine
         /// </summary>
         public void Draw(Graphics grp, int X, int Y, int Height, int Width, int Offset, int Zoom)
         {
-            if (WaveBuilder == null || WaveBuilder.Peaks.Length == 0 || WaveBuilder.MaxRatio <= 0)
+            // Read once: the builder replaces its array from its own thread.
+            short[] Peaks = WaveBuilder.Peaks;
+            if (Peaks.Length == 0 || WaveBuilder.MaxRatio <= 0)
                 return;
 
-            short[] Peaks = WaveBuilder.Peaks;
             int Middle = Y + (Height - Y) / 2;
             for (int x = 0; x < Width; x++)
             {
