@@ -100,6 +100,9 @@ public class WaveBuilder
                         if (!"1234567890".Contains(c.ToString())) break;
                         s += c;
                     }
+                    // A value with no leading digits, such as "N/A", gives no progress.
+                    if (s == "")
+                        continue;
 
                     int Len = Evrilix.Program.frm.vlcUserControl1.Length;
                     // With s "12" and Len 60 this gives 20.
@@ -175,8 +178,9 @@ public class WaveBuilder
 
         process = new System.Diagnostics.Process();
         process.StartInfo.FileName = FFMPEGPath;
-        // -vn drops video, -ac 1 makes mono, and -ar sets the sample rate from SoundQuality.
-        process.StartInfo.Arguments = "-i \"" + safeFileName + "\" -vn -f wav -ar " + SoundQuality + " -ac 1 \"" + TempPath + "\"";
+        // -y overwrites a temp file kept from the same source, -vn drops video, -ac 1 makes mono,
+        // and -ar sets the sample rate from SoundQuality.
+        process.StartInfo.Arguments = "-y -i \"" + safeFileName + "\" -vn -f wav -ar " + SoundQuality + " -ac 1 \"" + TempPath + "\"";
         process.StartInfo.UseShellExecute = false;
         process.StartInfo.RedirectStandardOutput = true;
         process.StartInfo.RedirectStandardError = true;

@@ -38,8 +38,8 @@ namespace Evrilix
         }
 
         /// <summary>
-        /// Sniffs a byte order mark from the first five bytes. Any read or open failure falls back
-        /// to Encoding.Default.
+        /// Sniffs a byte order mark from the first five bytes, opening the file for reading only.
+        /// Any read or open failure falls back to Encoding.Default.
         /// </summary>
         public static Encoding GetEncoding(string FileName)
         {
@@ -47,17 +47,22 @@ namespace Evrilix
             try
             {
                 byte[] Buffer = new byte[5];
-                var F = new FileStream(FileName, FileMode.Open);
+                var F = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 F.Read(Buffer, 0, 5);
                 F.Close();
 
-                // The UTF-8 mark is checked first. FE FF and 00 00 FE FF are the big-endian marks.
+                // The UTF-8 mark is checked first. FE FF and 00 00 FE FF are the big-endian marks;
+                // FF FE 00 00 and FF FE the little-endian ones, the longer checked first.
                 if (Buffer[0] == 0xef && Buffer[1] == 0xbb && Buffer[2] == 0xbf)
                     Result = Encoding.UTF8;
                 else if (Buffer[0] == 0xfe && Buffer[1] == 0xff)
                     Result = Encoding.BigEndianUnicode;
                 else if (Buffer[0] == 0 && Buffer[1] == 0 && Buffer[2] == 0xfe && Buffer[3] == 0xff)
                     Result = new UTF32Encoding(true, true);
+                else if (Buffer[0] == 0xff && Buffer[1] == 0xfe && Buffer[2] == 0 && Buffer[3] == 0)
+                    Result = Encoding.UTF32;
+                else if (Buffer[0] == 0xff && Buffer[1] == 0xfe)
+                    Result = Encoding.Unicode;
                 else if (Buffer[0] == 0x2b && Buffer[1] == 0x2f && Buffer[2] == 0x76)
                     Result = Encoding.UTF7;
             }
@@ -266,10 +271,10 @@ namespace Evrilix
         {
             Path.GetExtension(FileName).ToLower();
 
-            // An offset of zero means a fresh load and replaces the list. When the current list is
-            // empty, Add also passes 500, so nothing is cleared.
+            // An offset of zero means a fresh load and replaces the list, here and on the server.
+            // When the current list is empty, Add also passes 500, so nothing is cleared.
             if (Offset == 0)
-                List.Clear();
+                Clear();
 
             try
             {
@@ -286,8 +291,8 @@ namespace Evrilix
                     {
                         var SplittedString = Text[i];
                         SplittedString = SplittedString.TrimStart(new char[0]);
-                        // Drops everything up to and including the first '.' on each line. Lines
-                        // without a '.' are kept whole, since IndexOf returns -1.
+                        // SubLib's text starts each line with its number, as "\t1. ": everything up to
+                        // and including the first '.' is that number.
                         SplittedString = SplittedString.Remove(0, SplittedString.IndexOf('.') + 1);
                         SplittedString = SplittedString.TrimStart(new char[0]);
                         Text[i] = SplittedString;

@@ -281,8 +281,8 @@ namespace TimeLine
                 {
                     intensity = 50;
                 }
-                Pen pen = new Pen(Color.FromArgb(intensity, 0, 0, 0));
-                grp.DrawRectangle(pen, rc);
+                using (Pen pen = new Pen(Color.FromArgb(intensity, 0, 0, 0)))
+                    grp.DrawRectangle(pen, rc);
             }
         }
 
@@ -441,6 +441,8 @@ namespace TimeLine
             grp.DrawLine(p, new Point(pos_x + 1, Y), new Point(pos_x + 1, Y + this.Height));
             grp.DrawLine(p2, new Point(pos_x + 2, Y), new Point(pos_x + 2, Y + this.Height));
             grp.DrawLine(p, new Point(pos_x + 3, Y), new Point(pos_x + 3, Y + this.Height));
+            p.Dispose();
+            p2.Dispose();
 
             if (Background != null)
             {

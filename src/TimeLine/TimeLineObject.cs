@@ -54,8 +54,8 @@ namespace TimeLine
                 Rectangle rect = new Rectangle(orig.X - i, orig.Y - i, orig.Width + i * 2, orig.Height + i * 2);
                 int alpha = 140;
                 if (i == 2) alpha = 50;
-                Pen pen = new Pen(Color.FromArgb(alpha, 0, 0, 0));
-                grp.DrawRectangle(pen, rect);
+                using (Pen pen = new Pen(Color.FromArgb(alpha, 0, 0, 0)))
+                    grp.DrawRectangle(pen, rect);
             }
         }
 

@@ -32,6 +32,8 @@ namespace Evrilix.Tests
             string ServerExe = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory.Replace("/tests/Evrilix.Tests/", "/stubs/EvrilixServer/"), "EvrilixServer.exe");
             Process Server = Process.Start("mono", "\"" + ServerExe + "\" " + Port + " secret");
             var Other = new Connection();
+            // Windows Forms' check that controls are changed only on their own thread.
+            Control.CheckForIllegalCrossThreadCalls = true;
             try
             {
                 WaitFor(() =>
@@ -64,14 +66,38 @@ namespace Evrilix.Tests
                 Assert.Equal(new[] { "Shared", "1000", "2000", Sub.ID.ToString() }, Added.Parameters);
                 ListBox.ObjectCollection Users = Program.frm.NetworkingControls.userList.Items;
                 WaitFor(() => Users.Count == 2 && Users.Contains("other"));
+
+                // A fresh load replaces the server's list as well as the local one.
+                Subtitles.Primary.Load(SubtitlesTests.WriteTemp("in.srt", System.Text.Encoding.UTF8.GetBytes(SubtitlesTests.Srt)));
+                WaitFor(() => { lock (Received) return Received.Exists(C => C.Action == Command.Actions.ClearSubtitles); });
             }
             finally
             {
+                Control.CheckForIllegalCrossThreadCalls = false;
                 if (Client.Connection != null)
                     Client.Connection.Disconect();
                 Client.Connected = false;
                 Server.Kill();
             }
+        }
+
+        [Fact]
+        public void ConnectionWritesEveryMessageOnceInOrder()
+        {
+            var Listener = new TcpListener(IPAddress.Loopback, 0);
+            Listener.Start();
+            var Sender = new Connection();
+            Sender.Connect(new TcpClient("localhost", ((IPEndPoint) Listener.LocalEndpoint).Port));
+            TcpClient Receiver = Listener.AcceptTcpClient();
+            Receiver.GetStream().ReadTimeout = 10000;
+            var Reader = new System.IO.StreamReader(Receiver.GetStream());
+            // The writing thread takes messages off the queue while this thread adds them.
+            for (int i = 0; i < 20000; i++)
+                Sender.Send(Command.Get(Command.Actions.AddSubtitle, new[] { i.ToString() }));
+            for (int i = 0; i < 20000; i++)
+                Assert.Equal(new[] { i.ToString() }, new Command(Reader.ReadLine()).Parameters);
+            Sender.Disconect();
+            Listener.Stop();
         }
     }
 }

@@ -10,7 +10,7 @@ namespace Evrilix.Tests
 {
     public class SubtitlesTests
     {
-        public const string Srt = "1\n00:00:01,000 --> 00:00:03,500\nHello there\n\n2\n00:00:04,000 --> 00:00:06,000\nSecond line\nwith two lines\n\n";
+        public const string Srt = "1\n00:00:01,000 --> 00:00:03,500\nHello there\n\n2\n00:00:04,000 --> 00:00:06,000\nWait. Second line\nwith two lines\n\n";
 
         public static string WriteTemp(string Name, byte[] Data)
         {
@@ -32,7 +32,7 @@ namespace Evrilix.Tests
             Assert.Equal("Hello there", First.Text);
             Assert.Equal(1000, First.start);
             Assert.Equal(2500, First.length);
-            Assert.Equal("Second line\nwith two lines", Subtitles.Primary.List[1].Text);
+            Assert.Equal("Wait. Second line\nwith two lines", Subtitles.Primary.List[1].Text);
             Assert.False(First.error);
 
             Subtitles.Primary.Add(FileName);
@@ -46,7 +46,7 @@ namespace Evrilix.Tests
             Assert.Contains("00:00:07,500 --> 00:00:10,000\nHello there\n", SubRip);
 
             Subtitles.Primary.Export(Out + ".sub", 2);
-            Assert.Contains("00:00:04.00,00:00:06.00\nSecond line[br]with two lines", File.ReadAllText(Out + ".sub"));
+            Assert.Contains("00:00:04.00,00:00:06.00\nWait. Second line[br]with two lines", File.ReadAllText(Out + ".sub"));
 
             Settings.Set("OutputFileEncoding", "Unicode");
             Subtitles.Primary.Export(Out + ".utf16.srt", 1);
@@ -90,6 +90,8 @@ namespace Evrilix.Tests
             Assert.Equal(Encoding.UTF8.CodePage, Subtitles.GetEncoding(WriteTemp("a", new byte[] { 0xef, 0xbb, 0xbf, 0x41, 0x41 })).CodePage);
             Assert.Equal(Encoding.BigEndianUnicode.CodePage, Subtitles.GetEncoding(WriteTemp("b", new byte[] { 0xfe, 0xff, 0, 0x41, 0 })).CodePage);
             Assert.Equal(12001, Subtitles.GetEncoding(WriteTemp("c", new byte[] { 0, 0, 0xfe, 0xff, 0 })).CodePage);
+            Assert.Equal(Encoding.Unicode.CodePage, Subtitles.GetEncoding(WriteTemp("e", new byte[] { 0xff, 0xfe, 0x41, 0, 0 })).CodePage);
+            Assert.Equal(Encoding.UTF32.CodePage, Subtitles.GetEncoding(WriteTemp("f", new byte[] { 0xff, 0xfe, 0, 0, 0x41 })).CodePage);
             Assert.Equal(Encoding.Default.CodePage, Subtitles.GetEncoding(WriteTemp("d", Encoding.ASCII.GetBytes("1\n00:"))).CodePage);
         }
 

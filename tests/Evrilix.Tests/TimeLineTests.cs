@@ -92,7 +92,7 @@ namespace Evrilix.Tests
         [Fact]
         public void OpenedVideoGetsItsWaveform()
         {
-            string Clip = Path.Combine(Path.GetDirectoryName(SubtitlesTests.WriteTemp("x", new byte[0])), "clip.avi");
+            string Clip = Path.Combine(Path.GetDirectoryName(SubtitlesTests.WriteTemp("x", new byte[0])), "time=lapse.avi");
             Process.Start("ffmpeg", "-v error -f lavfi -i testsrc=duration=2:size=64x48:rate=10 -f lavfi -i sine=duration=2 -shortest \"" + Clip + "\"").WaitForExit();
             Program.frm = new MainForm();
             WaveBuilder Builder = Program.frm.timeLine.WaveBuilder;
@@ -104,10 +104,17 @@ namespace Evrilix.Tests
             typeof(WaveBuilder).GetField("TempPath", Fields).SetValue(Builder, Folder + @"\TempSound.wav");
 
             Program.frm.vlcUserControl1.Open(Clip);
-            Builder.ExtractWave(Clip);
-            var Clock = Stopwatch.StartNew();
-            while (Program.frm.timeLine.BuildingPeaksPercentageDone < 100 && Clock.ElapsedMilliseconds < 30000)
-                System.Threading.Thread.Sleep(50);
+            // The same video is opened twice, the second time at half the sample rate over the
+            // first one's temp file.
+            for (int Quality = 5000; Quality >= 2500; Quality /= 2)
+            {
+                Builder.SoundQuality = Quality;
+                Program.frm.timeLine.BuildingPeaksPercentageDone = 0;
+                Builder.ExtractWave(Clip);
+                var Clock = Stopwatch.StartNew();
+                while (Program.frm.timeLine.BuildingPeaksPercentageDone < 100 && Clock.ElapsedMilliseconds < 30000)
+                    System.Threading.Thread.Sleep(50);
+            }
 
             Assert.Equal(2, Program.frm.vlcUserControl1.Length);
             Assert.Equal(100, Program.frm.timeLine.BuildingPeaksPercentageDone);

@@ -109,11 +109,15 @@ namespace Evrilix.Networking
                 }
                 else if (command.Action == Command.Actions.ReloadUsers)
                 {
-                    Program.frm.NetworkingControls.userList.Items.Clear();
-                    foreach (string user in command.Parameters)
+                    // The list is a control, so it is changed on the window's thread.
+                    Program.frm.NetworkingControls.BeginInvoke(new MethodInvoker(delegate
                     {
-                        Program.frm.NetworkingControls.userList.Items.Add(user);
-                    }
+                        Program.frm.NetworkingControls.userList.Items.Clear();
+                        foreach (string user in command.Parameters)
+                        {
+                            Program.frm.NetworkingControls.userList.Items.Add(user);
+                        }
+                    }));
                 }
             }
             else

@@ -70,7 +70,9 @@ namespace Evrilix.Networking
                             Params = Params + param + ", ";
                         }
                         Log.Add("GOT: " + Command.Action + " - " + Params, Log.Types.Notice);
-                        OnMessageReceived.BeginInvoke(Command, this, null, null);
+                        // Handled here, one message after another in the order they came, so that
+                        // none is handled before the AuthenticateOk ahead of it.
+                        OnMessageReceived(Command, this);
                     }
                 }
                 catch
@@ -90,13 +92,21 @@ namespace Evrilix.Networking
                 {
                     while (Queue.Count < 1)
                     {
+                        if (!Connected)
+                            return;
                         Thread.Sleep(10);
                     }
 
-                    Writer.WriteLine(Queue[0]);
+                    // Send adds to the queue from other threads, so it is read and changed under
+                    // its lock.
+                    string Message;
+                    lock (Queue)
+                        Message = Queue[0];
+                    Writer.WriteLine(Message);
                     Writer.Flush();
 
-                    Queue.RemoveAt(0);
+                    lock (Queue)
+                        Queue.RemoveAt(0);
                 }
                 catch
                 {
@@ -123,7 +133,8 @@ namespace Evrilix.Networking
 
         public void Send(string Command)
         {
-            Queue.Add(Command);
+            lock (Queue)
+                Queue.Add(Command);
             Command comm = new Command(Command);
             string Params = "";
             foreach (string param in comm.Parameters)
