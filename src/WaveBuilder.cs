@@ -21,12 +21,12 @@ public class WaveBuilder
         [MethodImpl(MethodImplOptions.Synchronized)]
         add
         {
-            j += value;
+            ProgressChanged += value;
         }
         [MethodImpl(MethodImplOptions.Synchronized)]
         remove
         {
-            j -= value;
+            ProgressChanged -= value;
         }
     }
     /// <summary>
@@ -60,15 +60,15 @@ public class WaveBuilder
             WAVFile wf = new WAVFile();
             wf.Open(TempPath, WAVFile.WAVFileMode.READ);
             Peaks = new short[wf.NumSamples];
-            int maX = 0;
+            int max = 0;
             for (int i = 0; i < wf.NumSamples; ++i)
             {
                 // Scaled before Abs, so a sample of -10000 gives 200.
                 Peaks[i] = (short)Math.Abs(wf.GetNextSample_16bit() / 50);
-                if (Peaks[i] > maX) maX = Peaks[i];
+                if (Peaks[i] > max) max = Peaks[i];
 
             }
-            MaxRatio = maX / 255.0;
+            MaxRatio = max / 255.0;
             wf.Close();
         }
         catch
@@ -77,37 +77,37 @@ public class WaveBuilder
         }
     }
 
-    System.ComponentModel.ProgressChangedEventHandler j;
+    System.ComponentModel.ProgressChangedEventHandler ProgressChanged;
     void ReaderThread()
     {
-        System.IO.StreamReader d;
+        System.IO.StreamReader reader;
         try
         {
             // FFmpeg writes its progress lines to standard error, not standard output.
-            d = process.StandardError;
+            reader = process.StandardError;
             string ln;
             // The loop ends only when FFmpeg closes the stream.
-            while ((ln = d.ReadLine()) != null)
+            while ((ln = reader.ReadLine()) != null)
             {
-                int time = 0;
-                if ((time = ln.IndexOf("time=")) > 0)
+                int timeIndex = 0;
+                if ((timeIndex = ln.IndexOf("time=")) > 0)
                 {
-                    ln = ln.Remove(0, time + 5);
-                    string s = "";
+                    ln = ln.Remove(0, timeIndex + 5);
+                    string digits = "";
                     foreach (char c in ln)
                     {
                         // Only the leading digits after "time=" are kept, so "12.34" yields "12".
                         if (!"1234567890".Contains(c.ToString())) break;
-                        s += c;
+                        digits += c;
                     }
                     // A value with no leading digits, such as "N/A", gives no progress.
-                    if (s == "")
+                    if (digits == "")
                         continue;
 
                     int Len = Evrilix.Program.frm.vlcUserControl1.Length;
-                    // With s "12" and Len 60 this gives 20.
-                    int procent = (int)((double)Convert.ToInt32(s) / Len * 100);
-                    j(this, new System.ComponentModel.ProgressChangedEventArgs(procent, false));
+                    // With digits "12" and Len 60 this gives 20.
+                    int procent = (int)((double)Convert.ToInt32(digits) / Len * 100);
+                    ProgressChanged(this, new System.ComponentModel.ProgressChangedEventArgs(procent, false));
                 }
             }
         }
@@ -115,7 +115,7 @@ public class WaveBuilder
         {
             Error = true;
         }
-        j(this, new System.ComponentModel.ProgressChangedEventArgs(100, false));
+        ProgressChanged(this, new System.ComponentModel.ProgressChangedEventArgs(100, false));
         KillProcess();
     }
 

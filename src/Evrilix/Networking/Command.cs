@@ -22,11 +22,11 @@ namespace Evrilix.Networking
 
             // -1 is kept when the first field is not an integer, which matches Unknown and so is
             // treated as a valid action.
-            var b = -1;
+            var actionNumber = -1;
 
             try
             {
-                b = Convert.ToInt32(CommandData[0]);
+                actionNumber = Convert.ToInt32(CommandData[0]);
             }
             catch
             {
@@ -34,8 +34,8 @@ namespace Evrilix.Networking
 
             var isValid = false;
 
-            foreach (int c in Enum.GetValues(typeof (Actions)))
-                if (c == b)
+            foreach (int value in Enum.GetValues(typeof (Actions)))
+                if (value == actionNumber)
                 {
                     isValid = true;
                     break;
@@ -45,7 +45,7 @@ namespace Evrilix.Networking
             // list.
             if (isValid)
             {
-                Action = (Actions) b;
+                Action = (Actions) actionNumber;
 
                 for (int i = 1; i < CommandData.Length; i++)
                     Parameters.Add(CommandData[i]);
@@ -54,7 +54,7 @@ namespace Evrilix.Networking
             {
                 Action = Actions.Unknown;
 
-                Log.Add("Unknown command action received: " + b, Log.Types.Warning);
+                Log.Add("Unknown command action received: " + actionNumber, Log.Types.Warning);
             }
         }
 
