@@ -80,8 +80,8 @@ namespace Evrilix
         {
             int H = Convert.ToInt32(rTime.Split(':')[0])*3600;
             int M = H + Convert.ToInt32(rTime.Split(':')[1])*60;
-            string ms = rTime.Split(':')[2].Split(',')[0];
-            int S = (M + Convert.ToInt32(ms))*1000;
+            string Seconds = rTime.Split(':')[2].Split(',')[0];
+            int S = (M + Convert.ToInt32(Seconds))*1000;
             return S + Convert.ToInt32((rTime.Split(':')[2]).Split(',')[1]);
         }
 
@@ -226,22 +226,22 @@ namespace Evrilix
         {
             foreach (Subtitle Sub in List)
             {
-                bool thereIsAPlayingSubAfterThisAndIsBigger = false;
+                bool hasError = false;
 
-                foreach (string line in Sub.Text.Split(Convert.ToChar("\n")))
+                foreach (string line in Sub.Text.Split('\n'))
                     if (line.Length >= 40)
-                        thereIsAPlayingSubAfterThisAndIsBigger = true;
+                        hasError = true;
 
-                if (!thereIsAPlayingSubAfterThisAndIsBigger)
+                if (!hasError)
                     foreach (Subtitle Sub2 in List)
                         if (Sub2 != Sub)
-                            if ((Sub2.start + Sub2.length) >= (Sub.start) && (Sub2.start) <= (Sub.start + Sub.length))
+                            if (Sub2.start + Sub2.length >= Sub.start && Sub2.start <= Sub.start + Sub.length)
                             {
-                                thereIsAPlayingSubAfterThisAndIsBigger = true;
+                                hasError = true;
                                 break;
                             }
 
-                if (thereIsAPlayingSubAfterThisAndIsBigger)
+                if (hasError)
                     Sub.error = true;
                 else
                     Sub.error = false;
@@ -269,8 +269,6 @@ namespace Evrilix
 
         public void Load(string FileName, int Offset)
         {
-            Path.GetExtension(FileName).ToLower();
-
             // An offset of zero means a fresh load and replaces the list, here and on the server.
             // When the current list is empty, Add also passes 500, so nothing is cleared.
             if (Offset == 0)
@@ -283,18 +281,17 @@ namespace Evrilix
 
                 foreach (SubLib.Core.Domain.Subtitle Sub in Subs.Collection)
                 {
-                    // Splits on the first character of "\n", that is, newline. SubLib ends each line
-                    // with one, so the last is trimmed first.
-                    string[] Text = Sub.Text.ToString().TrimEnd("\n"[0]).Split("\n"[0]);
+                    // SubLib ends each line with a newline, so the last is trimmed before the split.
+                    string[] Text = Sub.Text.ToString().TrimEnd('\n').Split('\n');
 
                     for (int i = 0; i < Text.Length; i++)
                     {
                         var SplittedString = Text[i];
-                        SplittedString = SplittedString.TrimStart(new char[0]);
+                        SplittedString = SplittedString.TrimStart();
                         // SubLib's text starts each line with its number, as "\t1. ": everything up to
                         // and including the first '.' is that number.
                         SplittedString = SplittedString.Remove(0, SplittedString.IndexOf('.') + 1);
-                        SplittedString = SplittedString.TrimStart(new char[0]);
+                        SplittedString = SplittedString.TrimStart();
                         Text[i] = SplittedString;
                     }
 
