@@ -376,7 +376,7 @@ namespace TimeLine
             // Converts the mouse x into timeline milliseconds, using the OffsetX from the last
             // paint. Example: OffsetX -200, 25 ms per pixel, 40 px per second and mouse x 100 give
             // 5000 + 2500 = 7500 ms.
-            return -OffsetX * TimeToPixelsRatio + (int)(((double)Mouse.X / (double)TimeLineSecondSize) * 1000);
+            return -OffsetX * TimeToPixelsRatio + (int)(((double)Mouse.X / TimeLineSecondSize) * 1000);
         }
 
         private void TimeLineControl_Paint(object sender, PaintEventArgs e)
@@ -423,7 +423,6 @@ namespace TimeLine
             }
 
             //draw position
-            pos_x = 0;
             if (total / 4 > Time / 1000)
             {
                 pos_x = (Time / TimeToPixelsRatio);
@@ -469,7 +468,6 @@ namespace TimeLine
 
                 if (sel_len > 2)
                 {
-                    this.SelectionRectangle = new Rectangle(-1, -1, -1, -1);
                     this.SelectionRectangle = new Rectangle(sel_ofs, this.TimeLineY + 3, sel_len, 67);
                     grp.FillRectangle(selection_brush, this.SelectionRectangle);
                     this.ShadowRectangle(grp, this.SelectionRectangle);
@@ -710,7 +708,6 @@ namespace TimeLine
                         this.CurrentSelection[0].Location = future_loc;
                         this.CurrentSelection[0].Length = future_length;
                     }
-                    TimeLineObject tlo = this.CurrentSelection[0];
 
                     Evrilix.Subtitles.Primary.CheckForErrors();
                 }
@@ -729,7 +726,6 @@ namespace TimeLine
                     {
                         this.CurrentSelection[0].Length = future_length;
                     }
-                    TimeLineObject tlo = this.CurrentSelection[0];
 
                     Evrilix.Subtitles.Primary.CheckForErrors();
                 }
@@ -829,9 +825,9 @@ namespace TimeLine
                                 int val = Math.Max(0, (50 - Mouse.X) / 7);
                                 // Scrolling left is clamped so the track value never goes below
                                 // zero.
-                                if (this.ProgressTrack.Value - (double)val > 0)
+                                if (this.ProgressTrack.Value - val > 0)
                                 {
-                                    this.ProgressTrack.Value = this.ProgressTrack.Value - (double)val;
+                                    this.ProgressTrack.Value = this.ProgressTrack.Value - val;
                                 }
                                 else
                                 {

@@ -61,7 +61,6 @@ namespace TimeLine
 
         public void Draw(Graphics graphics, int X, int Y, int Height, int Width, int Offset, int Zoom, int Time)
         {
-            int SecondWidth = 1000 / Zoom;
             ObjectRectangle = new Rectangle(X, Y + 13, Width, 20);
 
             if (Location < Time && Location + Length > Time)
